@@ -28,6 +28,7 @@ internal class Uninstall : Form {
         Controls.Add(remove);
         Button cancel = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel };
         cancel.SetBounds(204, 149, 108, 35);
+        cancel.Click += delegate { Close(); };
         Controls.Add(cancel);
         CancelButton = cancel;
     }
