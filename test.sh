@@ -14,8 +14,8 @@ ln -s target "$WINEPREFIX/drive_c/link"
 export TOKFLOW_UNINSTALLER="$(winepath -w "$PWD/publish/Desinstalar-TokFlow.exe")"
 log="$(dirname "$WINEPREFIX")/tests.log"
 status=0
-# A run that never ends is stopped after ten minutes. A crash under Wine can end with 0, so the
+# A run that never ends is stopped after five minutes. A crash under Wine can end with 0, so the
 # runner's summary must be there too.
-timeout 600 wine tests/bin/Release/net10.0-windows/win-*/Tests.exe | tee "$log" || status=$?
+timeout 300 wine tests/bin/Release/net10.0-windows/win-*/Tests.exe | tee "$log" || status=$?
 grep -q 'Total: [1-9]' "$log" || { echo "test.sh: the test runner printed no summary" >&2; exit 1; }
 exit "$status"
