@@ -77,7 +77,7 @@ public class UninstallTests {
         Assert.Equal(@"C:\x\y", InstallPaths.Normalize("C:/x/y/"));
         string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TokFlow");
-        foreach (string refused in new[] { @"x\y", @"\\server\share\x", "C:\\x\"y", @"C:\", Path.Combine(windows, "x"), Path.Combine(data, "x") }) {
+        foreach (string refused in new[] { @"ab\c", "C:", @"\\server\share\x", "C:\\x\"y", @"C:\", Path.Combine(windows, "x"), Path.Combine(data, "x") }) {
             Assert.Throws<IOException>(() => InstallPaths.Normalize(refused));
         }
     }
