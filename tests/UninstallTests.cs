@@ -90,10 +90,11 @@ public class UninstallTests {
         File.WriteAllText(manifest, "TokFlow installation 1\r\n");
         Assert.Throws<IOException>(() => InstallPaths.OwnedFiles(root));
         string outside = Lay(Path.GetDirectoryName(root), Path.GetFileName(root) + ".txt", "");
-        Assert.Throws<IOException>(() => InstallPaths.RemoveOwned(root, new[] { @"..\" + Path.GetFileName(outside) }, null));
-        Assert.Throws<IOException>(() => InstallPaths.RemoveOwned(root, new[] { "." }, null));
+        string climbing = @"..\" + Path.GetFileName(outside);
+        Assert.Throws<IOException>(() => InstallPaths.Inside(root, climbing));
+        Assert.Throws<IOException>(() => InstallPaths.Inside(root, "."));
+        Assert.Throws<IOException>(() => InstallPaths.RemoveOwned(root, new[] { climbing }, null));
         Assert.True(File.Exists(outside));
-        Assert.True(Directory.Exists(root));
     }
     [Fact]
     public void OnlyAccessDeniedCounts() {
