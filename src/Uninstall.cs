@@ -69,6 +69,9 @@ internal class Uninstall : Form {
     private static void RemoveFiles(string target) {
         InstallPaths.EnsureClosed(target);
         string[] files = InstallPaths.OwnedFiles(target);
+        // A per-user legacy installation is recognized without a manifest, by the two files
+        // that Recognized requires, so those are the files it owns.
+        if (files == null && InstallPaths.Same(target, InstallPaths.Legacy)) files = new[] { "TokFlow.exe", "Desinstalar-TokFlow.exe" };
         if (files == null) {
             // A folder holding only the uninstaller counts as already emptied, for example after
             // an earlier run removed the listed files.

@@ -16,25 +16,35 @@ public class UninstallTests {
         File.WriteAllText(path, text);
         return path;
     }
-    [Fact]
-    public void SilentRemovalDeletesTheListedFilesAndKeepsTheUninstaller() {
-        string target = NewFolder();
+    // Lays the published uninstaller in target and runs it there with --remove-files, as Elevated does.
+    private static string RemoveFilesIn(string target) {
         string exe = Path.Combine(target, "Desinstalar-TokFlow.exe");
         File.Copy(Environment.GetEnvironmentVariable("TOKFLOW_UNINSTALLER"), exe);
-        Lay(target, "TokFlow.exe", "");
-        Lay(target, @"a\b\c.txt", "");
-        Lay(target, "extra.txt", "");
-        Lay(target, InstallPaths.Manifest, "TokFlow installation 1\r\nTokFlow.exe\r\nDesinstalar-TokFlow.exe\r\nTokFlow.installation\r\na\\b\\c.txt\r\n");
         using (Process process = Process.Start(new ProcessStartInfo(exe, "--remove-files") { UseShellExecute = false })) {
             // A failure shows a message box, which would wait for ever.
             if (!process.WaitForExit(60000)) { process.Kill(); Assert.Fail("The uninstaller did not end within a minute."); }
             Assert.Equal(0, process.ExitCode);
         }
+        return exe;
+    }
+    [Fact]
+    public void SilentRemovalDeletesTheListedFilesAndKeepsTheUninstaller() {
+        string target = NewFolder();
+        Lay(target, "TokFlow.exe", "");
+        Lay(target, @"a\b\c.txt", "");
+        Lay(target, "extra.txt", "");
+        Lay(target, InstallPaths.Manifest, "TokFlow installation 1\r\nTokFlow.exe\r\nDesinstalar-TokFlow.exe\r\nTokFlow.installation\r\na\\b\\c.txt\r\n");
+        string exe = RemoveFilesIn(target);
         Assert.False(File.Exists(Path.Combine(target, "TokFlow.exe")));
         Assert.False(File.Exists(Path.Combine(target, InstallPaths.Manifest)));
         Assert.False(Directory.Exists(Path.Combine(target, "a")));
         Assert.True(File.Exists(Path.Combine(target, "extra.txt")));
         Assert.True(File.Exists(exe));
+        // The per-user legacy installation has no manifest.
+        Lay(InstallPaths.Legacy, "TokFlow.exe", "");
+        Assert.True(File.Exists(RemoveFilesIn(InstallPaths.Legacy)));
+        Assert.False(File.Exists(Path.Combine(InstallPaths.Legacy, "TokFlow.exe")));
+        Directory.Delete(InstallPaths.Legacy, true);
     }
     [Fact]
     public void DataRemovalTakesOnlyTheDataFolderAndLinksAreRefused() {
