@@ -90,7 +90,7 @@ internal class Uninstall : Form {
             if (File.Exists(link)) File.Delete(link);
         }
         InstallPaths.RemoveIfEmpty(folder);
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TokFlow", false);
+        Registry.CurrentUser.DeleteSubKeyTree(InstallPaths.RegistryPath, false);
     }
     [STAThread]
     private static int Main(string[] args) {
