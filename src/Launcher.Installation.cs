@@ -72,7 +72,7 @@ internal static class InstallPaths {
         using (StreamReader reader = new StreamReader(manifest)) return reader.ReadLine() == ManifestVersion;
     }
     public static string Registered() {
-        using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryPath)) {
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryPath)) {
             return key == null ? null : key.GetValue("InstallLocation") as string;
         }
     }
@@ -102,7 +102,7 @@ internal static class InstallPaths {
     }
     public static bool IsUninstallStub(string target) {
         if (!Directory.Exists(target)) return false;
-        using (System.Collections.Generic.IEnumerator<string> entries = Directory.EnumerateFileSystemEntries(target).GetEnumerator()) {
+        using (IEnumerator<string> entries = Directory.EnumerateFileSystemEntries(target).GetEnumerator()) {
             // True only when the folder has exactly one entry and it is the uninstaller.
             return entries.MoveNext() && Same(entries.Current, Path.Combine(target, "Desinstalar-TokFlow.exe")) && !entries.MoveNext();
         }
